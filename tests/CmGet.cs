@@ -25,21 +25,16 @@ namespace CmGetTests
 
         public string Log => Read("cm-get.txt");
 
-        public string[] Bookings => Directory.Exists(Path.Combine(Dir, "interface"))
-            ? Directory.GetFiles(Path.Combine(Dir, "interface"), "booking-*.txt").OrderBy(f => f.Length).ThenBy(f => f).Select(File.ReadAllText).ToArray()
-            : new string[0];
+        public string[] Bookings => Directory.GetFiles(Path.Combine(Dir, "interface"), "booking-*.txt").OrderBy(f => f.Length).ThenBy(f => f).Select(File.ReadAllText).ToArray();
 
         public string[] Triggers => Directory.GetFiles(Path.Combine(Dir, "interface"), "in-cm-get-*.txt");
 
-        public int Run(string args, string exe = "cm-get.exe")
+        public void Run(string args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" path=" + Dir + " " + args) { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cm-get.exe") + "\" path=" + Dir + " " + args) { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var p = Process.Start(start))
-            {
                 if (!p.WaitForExit(120000)) p.Kill();
-                return p.ExitCode;
-            }
         }
 
         public static void WaitFor(Func<bool> done)
