@@ -453,21 +453,22 @@ namespace Get
                if (uid == "") uid = resID;
                System.IO.TextWriter ofile = new System.IO.StreamWriter(folder + "\\booking-" + newid + ".txt");
 
-               // The status comes from the document-level OTA_HotelResNotifRQ, so every
-               // reservation in one document gets the same action. Commit maps to new, Modify to
-               // modify, and any other value to cancel. If the element or attribute is missing,
-               // the exception is swallowed and the action stays "new".
+               // The status comes from the reservation's own OTA_HotelResNotifRQ. Commit maps to
+               // new, Modify to modify, and any other value to cancel. If the element or attribute
+               // is missing, the exception is swallowed and the action stays "new".
                string action="new";
                try
-               { action = xmldoc.SelectSingleNode("//ota:OTA_HotelResNotifRQ", xnm).Attributes["ResStatus"].Value;
+               { action = nlist[v].SelectSingleNode("ancestor::ota:OTA_HotelResNotifRQ", xnm).Attributes["ResStatus"].Value;
                if (action == "Commit") action = "new"; else if (action == "Modify") action = "modify"; else action = "cancel";
                }
                catch { }
                writeDecodedStream(ofile, "action="+action);
                writeDecodedStream(ofile, "tx file name=" + filename);
                writeDecodedStream(ofile, "cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
-               if (xmldoc.SelectSingleNode("//ota:POS/ota:Source/ota:RequestorID", xnm).InnerText != null)
-                 writeDecodedStream(ofile, "booking source=" + xmldoc.SelectSingleNode("//ota:POS/ota:Source/ota:RequestorID", xnm).Attributes["ID"].Value);
+               // The source is the POS of the reservation or of its own OTA_HotelResNotifRQ.
+               XmlNode source = nlist[v].SelectSingleNode("ota:POS/ota:Source/ota:RequestorID | ancestor::ota:OTA_HotelResNotifRQ/ota:POS/ota:Source/ota:RequestorID", xnm);
+               if (source != null)
+                 writeDecodedStream(ofile, "booking source=" + source.Attributes["ID"].Value);
                else writeDecodedStream(ofile, "booking source=" );
 
                webServices.g.WriteLog(action + " reservation ID = " + uid);
@@ -624,9 +625,8 @@ namespace Get
                            else if (n1.Attributes["AgeQualifyingCode"].Value == "11") writeDecodedStream(ofile, "senior=" + n1.Attributes["Count"].Value);
                    }
                }
-               // A path starting with "//" searches the whole document, not just this reservation.
-               // Every booking file written from one document gets all of its comments.
-               nl = nlist[v].SelectNodes("//ota:Comments/ota:Comment/ota:Text", xnm);
+               // The notes are the comments found anywhere within this reservation.
+               nl = nlist[v].SelectNodes(".//ota:Comments/ota:Comment/ota:Text", xnm);
                if (nl!=null)
                {
                    foreach (XmlNode notes in nl) webServices.webService.writeNotes( ofile,notes.InnerText);

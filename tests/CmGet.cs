@@ -42,8 +42,11 @@ namespace CmGetTests
             for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
         }
 
+        /// <summary>
+        /// A reservation without POS when source is null.
+        /// </summary>
         public static string Reservation(string id, string status, string created, string source, string note) =>
-            $"<HotelReservation ResStatus=\"{status}\" CreateDateTime=\"{created}\"><POS><Source><RequestorID ID=\"{source}\"/></Source></POS><UniqueID Type=\"14\" ID=\"{id}\"/>" +
+            $"<HotelReservation ResStatus=\"{status}\" CreateDateTime=\"{created}\">" + (source == null ? "" : $"<POS><Source><RequestorID ID=\"{source}\"/></Source></POS>") + $"<UniqueID Type=\"14\" ID=\"{id}\"/>" +
             "<RoomStays><RoomStay><TimeSpan Start=\"2026-12-20\" End=\"2026-12-22\"/><RoomRates><RoomRate><Total AmountAfterTax=\"200\"/></RoomRate></RoomRates></RoomStay></RoomStays>" +
             $"<ResGlobalInfo><Comments><Comment><Text>{note}</Text></Comment></Comments><HotelReservationIDs><HotelReservationID ResID_Value=\"{id}\"/></HotelReservationIDs></ResGlobalInfo></HotelReservation>";
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 using static CmGetTests.CmGet;
 
@@ -56,6 +57,39 @@ namespace CmGetTests
                 Assert.Single(run.Triggers);
                 Assert.Contains("nextdate=\"2026-12-02T08:00:01\"", run.Read("cm-config.xml"));
                 Assert.Contains("cm-get::STAAH success", run.Log);
+            }
+        }
+
+        [Fact]
+        public void EachBookingTakesItsOwnActionSourceAndNotes()
+        {
+            using (var run = new CmGet())
+            {
+                run.Write("cm-config.xml", "<config><ini cm=\"STAAH\" hotel=\"H1\" user=\"demo\" password=\"demo\"/></config>");
+                run.Write("replies/reply.xml", StaahReply(
+                    "Commit", Reservation("S1", "Book", "2026-12-01T10:00:00", "A", "late arrival"),
+                    "Cancel", Reservation("S2", "Cancel", "2026-12-01T11:00:00", null, "refund"))
+                    .Replace("\"Cancel\"><HotelReservations>", "\"Cancel\"><POS><Source><RequestorID ID=\"B\"/></Source></POS><HotelReservations>"));
+                run.Run($"from={run.Dir}/replies");
+
+                run.Write("cm-config.xml", "<config><ini cm=\"SITEMINDER\" user=\"demo\" password=\"demo\"/></config>");
+                run.Write("replies/reply.xml", OtaReply(
+                    Reservation("M1", "Book", "2026-12-01T10:00:00", "C", "quiet room"),
+                    Reservation("M2", "Cancel", "2026-12-01T11:00:00", "D", "no show"),
+                    Reservation("M3", "Modify", "2026-12-01T12:00:00", null, "new dates")));
+                run.Run($"from={run.Dir}/replies reply=no");
+
+                var bookings = run.Bookings;
+                Assert.Equal(5, bookings.Length);
+                string[][] expected = {
+                    new[] { "new", "A", "late arrival" }, new[] { "cancel", "B", "refund" },
+                    new[] { "new", "C", "quiet room" }, new[] { "cancel", "D", "no show" }, new[] { "modify", "", "new dates" } };
+                for (int i = 0; i < 5; i++)
+                {
+                    Assert.StartsWith("action=" + expected[i][0] + "\n", bookings[i]);
+                    Assert.Contains("\nbooking source=" + expected[i][1] + "\n", bookings[i]);
+                    Assert.Equal(new[] { "notes=" + expected[i][2] }, bookings[i].Split('\n').Where(l => l.StartsWith("notes=")));
+                }
             }
         }
 
