@@ -77,7 +77,7 @@ namespace CmServer
             if (root.LocalName == "OTA_NotifReportRQ")
             {
                 foreach (XmlElement e in rq.GetElementsByTagName("UniqueID", ota)) confirmed.Add(e.GetAttribute("ID"));
-                return "<" + rs + " xmlns=\"" + ota + "\"><Success/></" + rs + ">";
+                return reply(rs, "<Success/>");
             }
             if (root.LocalName != "OTA_ReadRQ") return errors(rs, "unknown request " + root.LocalName);
             XmlElement read = (XmlElement)rq.GetElementsByTagName("HotelReadRequest", ota)[0];
@@ -85,7 +85,7 @@ namespace CmServer
             string list = "";
             foreach (XmlElement res in reservations())
                 if (!confirmed.Contains(res["UniqueID", ota].GetAttribute("ID"))) list += res.OuterXml;
-            return "<" + rs + " xmlns=\"" + ota + "\"><Success/><ReservationsList>" + list + "</ReservationsList></" + rs + ">";
+            return reply(rs, "<Success/><ReservationsList>" + list + "</ReservationsList>");
         }
 
         /// <summary>
@@ -124,7 +124,15 @@ namespace CmServer
 
         static string errors(string rs, string text)
         {
-            return "<" + rs + " xmlns=\"" + ota + "\"><Errors><Error Type=\"4\" ShortText=\"" + SecurityElement.Escape(text) + "\"/></Errors></" + rs + ">";
+            return reply(rs, "<Errors><Error Type=\"4\" ShortText=\"" + SecurityElement.Escape(text) + "\"/></Errors>");
+        }
+
+        /// <summary>
+        /// An OTA reply element named rs around the body.
+        /// </summary>
+        static string reply(string rs, string body)
+        {
+            return "<" + rs + " xmlns=\"" + ota + "\">" + body + "</" + rs + ">";
         }
     }
 }
