@@ -7,6 +7,7 @@ using System.Web;
 using System.Data;
 using System.Net;
 using System.Text;
+using System.Security;
 
 namespace Get
 {
@@ -301,8 +302,8 @@ namespace Get
                         s = webServices.g.getCredentials();
 
                         string webdata = " <THS_FetchBookingsRQ>" +
-                                "  <Authentication>" + "  <Username>" + s[0] + "</Username>" + "  <Password>" + s[1] + "</Password>" + "  </Authentication>" +
-                                "  <Location LocationId=\"" + webServices.g.getConfigValue("hotel") + "\">" + "  <DateSince>" + nextdate + "</DateSince>" + "  </Location>" +
+                                "  <Authentication>" + "  <Username>" + SecurityElement.Escape(s[0]) + "</Username>" + "  <Password>" + SecurityElement.Escape(s[1]) + "</Password>" + "  </Authentication>" +
+                                "  <Location LocationId=\"" + SecurityElement.Escape(webServices.g.getConfigValue("hotel")) + "\">" + "  <DateSince>" + nextdate + "</DateSince>" + "  </Location>" +
                                 "  </THS_FetchBookingsRQ> ";
 
                         XmlDocument xmldoc = null;
@@ -359,6 +360,7 @@ namespace Get
                             StreamReader streamReader = new StreamReader(respStream, Encoding.GetEncoding("utf-8"));
                             string response = "";
                             response = streamReader.ReadToEnd();
+                            streamReader.Close(); resp.Close();
 
                             xmldoc = new XmlDocument();
                             try
@@ -376,7 +378,7 @@ namespace Get
                         // An OTA_ErrorRS anywhere in the reply stops the run before any booking is
                         // written and before nextdate moves, so the next run asks again from the
                         // same date.
-                        XmlNode e_error = xmldoc.SelectSingleNode("//OTA_ErrorRS");
+                        XmlNode e_error = xmldoc.SelectSingleNode("//*[local-name()='OTA_ErrorRS']");
                         if (e_error != null)
                         {
                             webServices.g.WriteLog("cm-get::STAAH Error: " + e_error.Attributes["ErrorMessage"].InnerText, -11, false);
@@ -485,10 +487,10 @@ namespace Get
                if (nl != null)
                {
                    if (nl.Count > 0) writeDecodedStream(ofile, "address 1=" + nl[0].InnerText);
-                   // A second address line whose text is found inside statelist is written as the
+                   // A second address line that is one of the states in statelist is written as the
                    // state instead of address 2.
                    if (nl.Count > 1)
-                       if (statelist.Contains(nl[1].InnerText)) writeDecodedStream(ofile, "state=" + nl[1].InnerText);
+                       if (Array.IndexOf(statelist.Split('|'), nl[1].InnerText) >= 0) writeDecodedStream(ofile, "state=" + nl[1].InnerText);
                        else writeDecodedStream(ofile, "address 2=" + nl[1].InnerText);
                }
                e = nlist[v].SelectSingleNode("ota:ResGuests/ota:ResGuest[1]/ota:Profiles/ota:ProfileInfo/ota:Profile/ota:Customer/ota:Address/ota:CityName", xnm);

@@ -8,7 +8,8 @@ namespace CmGetTests
 {
     /// <summary>
     /// Each download job run against the channel-manager stand-in, started for each test on a
-    /// free loopback port and serving the three sample reservations (newest 2026-12-05T18:40:00).
+    /// free loopback port and serving the three sample reservations (newest 2026-12-05T18:40:00)
+    /// to user demo with a password that XML must escape.
     /// </summary>
     public class LiveTests : IDisposable
     {
@@ -21,13 +22,13 @@ namespace CmGetTests
             free.Start();
             getep = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
             free.Stop();
-            server = new CmServer.Server(getep, AppDomain.CurrentDomain.BaseDirectory + "/reservations", "demo", "demo", "demo");
+            server = new CmServer.Server(getep, AppDomain.CurrentDomain.BaseDirectory + "/reservations", "demo", "demo", "de&mo<");
             new Thread(server.Serve) { IsBackground = true }.Start();
         }
 
         public void Dispose() => server.Dispose();
 
-        string Ini(string cm, string password = "demo", string more = "") =>
+        string Ini(string cm, string password = "de&amp;mo&lt;", string more = "") =>
             $"<ini cm=\"{cm}\" hotel=\"demo\" user=\"demo\" password=\"{password}\" getep=\"{getep}\" {more}/>";
 
         [Fact]
