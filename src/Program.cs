@@ -69,8 +69,6 @@ namespace Get
                     webServices.g.WriteLog("cm.ini does not exist");
                     return;
                 }
-                string cm_id = webServices.g.getConfigValue("cm").ToUpper();
-
                 // Waits a random 0 to d-1 seconds, because Random.Next excludes its upper bound.
                 // For example, delay=60 sleeps 0–59 s. A value that is not a number, or 0, means
                 // no wait. A negative value makes Next throw, and the outer catch logs it and ends
@@ -207,8 +205,7 @@ namespace Get
                     try
                     {
                         webServices.webService.Source = "SITEMINDER";
-                        string[] s = new string[2];
-                        s = webServices.g.getCredentials();
+                        string[] s = webServices.g.getCredentials();
                         XmlDocument xmldoc = null;
                         if (fromfile)
                         {
@@ -247,8 +244,7 @@ namespace Get
                     try
                     {
                         webServices.webService.Source = "LEVART";
-                        string[] s = new string[2];
-                        s = webServices.g.getCredentials();
+                        string[] s = webServices.g.getCredentials();
                         XmlDocument xmldoc = null;
                         if (fromfile)
                         {
@@ -298,8 +294,7 @@ namespace Get
                         // as DateSince on the first fetch.
                         if (nextdate == "***") nextdate = "2010-12-10";
 
-                        string[] s = new string[2];
-                        s = webServices.g.getCredentials();
+                        string[] s = webServices.g.getCredentials();
 
                         string webdata = " <THS_FetchBookingsRQ>" +
                                 "  <Authentication>" + "  <Username>" + SecurityElement.Escape(s[0]) + "</Username>" + "  <Password>" + SecurityElement.Escape(s[1]) + "</Password>" + "  </Authentication>" +
@@ -358,8 +353,7 @@ namespace Get
 
                             Stream respStream = resp.GetResponseStream();
                             StreamReader streamReader = new StreamReader(respStream, Encoding.GetEncoding("utf-8"));
-                            string response = "";
-                            response = streamReader.ReadToEnd();
+                            string response = streamReader.ReadToEnd();
                             streamReader.Close(); resp.Close();
 
                             xmldoc = new XmlDocument();
@@ -514,11 +508,10 @@ namespace Get
                }
                e = nlist[v].SelectSingleNode("ota:ResGuests/ota:ResGuest[1]/ota:Profiles/ota:ProfileInfo/ota:Profile/ota:Customer/ota:Email", xnm);
                if (e != null) writeDecodedStream(ofile, "email =" + e.InnerText);
-               string creationdate = "";
                // d keeps the greatest creation time as a string. This ordering matches time order
                // only while every value has the same fixed-width format, such as
                // yyyy-MM-ddTHH:mm:ss.
-               creationdate = nlist[v].Attributes["CreateDateTime"].Value; if (creationdate.CompareTo(d) > 0) d = creationdate;
+               string creationdate = nlist[v].Attributes["CreateDateTime"].Value; if (creationdate.CompareTo(d) > 0) d = creationdate;
                // A creation time that cannot be parsed leaves out the date and time lines. It is
                // still used for d above.
                try
@@ -559,9 +552,9 @@ namespace Get
                {
                    foreach (XmlNode n in nl)
                    {
-                       string d2 = n.Attributes["ServiceName"].Value.ToString();
-                       string d3 = n.Attributes["ServiceQuantity"].Value.ToString();
-                       string d4 = n.ChildNodes[0].Attributes["Amount"].Value.ToString();
+                       string d2 = n.Attributes["ServiceName"].Value;
+                       string d3 = n.Attributes["ServiceQuantity"].Value;
+                       string d4 = n.ChildNodes[0].Attributes["Amount"].Value;
                        d_total += Double.Parse(d4);
                        writeDecodedStream(ofile, "extra=" + d2 + "|" + d3 + "|" + d4);
                    }
@@ -649,8 +642,7 @@ namespace Get
             if(nlist.Count>0)
             {
                 string cm_id2 = webServices.g.GetID(false);
-                System.IO.TextWriter file;
-                file = new System.IO.StreamWriter(webServices.g.filepath + "interface\\tmp-in-cm-get-" + cm_id2 + ".txt");
+                System.IO.TextWriter file = new System.IO.StreamWriter(webServices.g.filepath + "interface\\tmp-in-cm-get-" + cm_id2 + ".txt");
                 file.Write(Convert.ToInt32(cm_id2).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss") + "  " + "cm-get    file rx   ");
                 for (int z = 0; z < 250; z++) file.Write(" ");
                 writeDecodedStream(file, "");
