@@ -552,11 +552,11 @@ namespace Get
                {
                    foreach (XmlNode n in nl)
                    {
-                       string d2 = n.Attributes["ServiceName"].Value;
-                       string d3 = n.Attributes["ServiceQuantity"].Value;
-                       string d4 = n.ChildNodes[0].Attributes["Amount"].Value;
-                       d_total += Double.Parse(d4);
-                       writeDecodedStream(ofile, "extra=" + d2 + "|" + d3 + "|" + d4);
+                       string serviceName = n.Attributes["ServiceName"].Value;
+                       string quantity = n.Attributes["ServiceQuantity"].Value;
+                       string amount = n.ChildNodes[0].Attributes["Amount"].Value;
+                       d_total += Double.Parse(amount);
+                       writeDecodedStream(ofile, "extra=" + serviceName + "|" + quantity + "|" + amount);
                    }
                }
 
@@ -641,13 +641,13 @@ namespace Get
             // "000000042". File.Move throws if the target name already exists.
             if(nlist.Count>0)
             {
-                string cm_id2 = webServices.g.GetID(false);
-                System.IO.TextWriter file = new System.IO.StreamWriter(webServices.g.filepath + "interface\\tmp-in-cm-get-" + cm_id2 + ".txt");
-                file.Write(Convert.ToInt32(cm_id2).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss") + "  " + "cm-get    file rx   ");
+                string in_id = webServices.g.GetID(false);
+                System.IO.TextWriter file = new System.IO.StreamWriter(webServices.g.filepath + "interface\\tmp-in-cm-get-" + in_id + ".txt");
+                file.Write(Convert.ToInt32(in_id).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss") + "  " + "cm-get    file rx   ");
                 for (int z = 0; z < 250; z++) file.Write(" ");
                 writeDecodedStream(file, "");
                 file.Close();
-                File.Move(webServices.g.filepath + "interface\\tmp-in-cm-get-" + cm_id2 + ".txt", webServices.g.filepath + "interface\\in-cm-get-" + cm_id2 + ".txt");
+                File.Move(webServices.g.filepath + "interface\\tmp-in-cm-get-" + in_id + ".txt", webServices.g.filepath + "interface\\in-cm-get-" + in_id + ".txt");
             }
             return d;
         }
